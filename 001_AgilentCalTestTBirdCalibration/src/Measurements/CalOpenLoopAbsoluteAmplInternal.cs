@@ -140,7 +140,7 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
             PrimaryOutcome status = base.UserRun(vars);
             // Quiescent temperatures go into every third slot, one per compensation sensor; the
             // array must have at least 3 × sensor-count entries or the indexing throws.
-            List<double> tempQuiescent = GetUpdatedArray(ResultsMIDKeywords[(int)MostRecentNames.CalQuiescentTemp]);
+            List<double> tempQuiescent = GetUpdatedArray(ResultsMIDKeywords[(int)MostRecentNames.CalQuiescentTemp], false);
             // The circuit temperature sensor is added only for the AT2 option with EAT hardware ID
             // 3 or later and MID hardware ID 4 or later.
             if (mDut.GetOptionString().Contains("AT2") && mDut.EatHwid >= 3 && mDut.MidHwid >= 4)
@@ -156,7 +156,7 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
 
             // The delta-from-nominal result array is reset to zeros rather than filled from a
             // measurement.
-            tempQuiescent = GetUpdatedArray(ResultsMIDKeywords[(int)MostRecentNames.DeltaFromNominal]);
+            tempQuiescent = GetUpdatedArray(ResultsMIDKeywords[(int)MostRecentNames.DeltaFromNominal], false);
             ArrayMath.DefaultArray(ref tempQuiescent, 0.0);
 
             return status;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using RpcCalTestHarness.Services;
-using Agilent.CalTest.Modules.TBird2CalibrationModule;   // MXG-B Calibration
+using Agilent.CalTest.Modules.TBirdCalibrationModule;   // MXG-B Calibration
 using Agilent.CalTest.Modules.TBird2SelfTest;            // MXG-B Verification
 using Agilent.CalTest.Modules.TBird2FuncTest;            // MXG-B Functionality Test
 using Agilent.CalTest.Common.BaseTypes;
@@ -24,7 +24,7 @@ namespace RpcCalTestHarness
         /// </summary>
         private const String MODULE_VERSION = "1.25181121";
 
-        private TBird2CalibrationModuleClass        mCalModule;
+        private TBirdCalibrationModuleClass        mCalModule;
         private TBird2SelfTestModule                mSelfTestModule;
         private TBird2FuncTestModule                mFuncTestModule;
         private RpcEquipmentService                 mEquipmentService;
@@ -52,7 +52,7 @@ namespace RpcCalTestHarness
             mLoggingService   = new RpcLoggingService();
             mSequenceService  = new RpcSequenceService();
 
-            mCalModule = new TBird2CalibrationModuleClass();
+            mCalModule = new TBirdCalibrationModuleClass();
             mSelfTestModule = new TBird2SelfTestModule();
             mFuncTestModule = new TBird2FuncTestModule();
 
@@ -67,7 +67,7 @@ namespace RpcCalTestHarness
 
         #region Properties
 
-        public TBird2CalibrationModuleClass CalModule
+        public TBirdCalibrationModuleClass CalModule
         {
             get { return mCalModule; }
         }

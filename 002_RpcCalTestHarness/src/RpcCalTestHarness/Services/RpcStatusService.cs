@@ -13,11 +13,11 @@ namespace RpcCalTestHarness.Services {
 			// Only Aborted and Failed are mapped directly; every other status, including states
 			// that are not final, is reported to the host as PASS.
 			if (status == CalTestStatusEnum.Aborted)
-				HostCalTestRpcDispatch.g_testSupportRpc.ReportStatus((int)HostCalTestRpcDispatch.OperationStatus.ABORT);
+				HostCalTestRpcDispatch.g_testSupportRpc.ReportStatus((int)HostCalTestRpcDispatch.OperationStatus.Aborted);
 			else if (status == CalTestStatusEnum.Failed)
-				HostCalTestRpcDispatch.g_testSupportRpc.ReportStatus((int)HostCalTestRpcDispatch.OperationStatus.FAIL);
+				HostCalTestRpcDispatch.g_testSupportRpc.ReportStatus((int)HostCalTestRpcDispatch.OperationStatus.Failed);
 			else
-				HostCalTestRpcDispatch.g_testSupportRpc.ReportStatus((int)HostCalTestRpcDispatch.OperationStatus.PASS);
+				HostCalTestRpcDispatch.g_testSupportRpc.ReportStatus((int)HostCalTestRpcDispatch.OperationStatus.Passed);
 		}
 
 		public override void UpdateConditionStatus(object operation, string condition, double datum, double upperLimit, double lowerLimit, CalTestStatusEnum result) {
