@@ -29,6 +29,12 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
                                                                                 "LBM: BOARD_TEMP", 
                                                                                 "AMF: TEMP_SENSE" });
 
+      /// <summary>
+      /// Names of the MID and EAT boards' results, indexed by MostRecentNames.
+      /// </summary>
+      protected readonly string[] ResultsMIDKeywords = { "MID: CAL_QUIESCENT_TEMP", "MID: CIRCUIT_TEMP", "MID: DELTA_FROM_NOMINAL" };
+      protected readonly string[] ResultsEATKeywords = { "EAT: CAL_QUIESCENT_TEMP", "EAT: CIRCUIT_TEMP", "EAT: DELTA_FROM_NOMINAL" };
+
       Dictionary<int, List<double>> mCalFreqsByHwc;
       Dictionary<int, List<double>> mResultFreqsByHwc;
       Dictionary<int, List<int>> mFrequencyModesByHwc;
