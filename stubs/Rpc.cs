@@ -68,10 +68,18 @@ namespace Agilent.SS.Host.Compact.Rpc
         internal int Listen()
         {
             m_listener = new TcpListener(IPAddress.Loopback, m_port);
-            m_listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            // Mono's ReuseAddress also sets SO_REUSEPORT on Linux, which lets a second harness share the port.
+            // Only SO_REUSEADDR is set, so a port still in TIME_WAIT can be bound again at once.
+            int on = 1;
+            setsockopt(m_listener.Server.Handle, SOL_SOCKET, SO_REUSEADDR, ref on, sizeof(int));
             m_listener.Start();
             return ((IPEndPoint)m_listener.LocalEndpoint).Port;
         }
+
+        const int SOL_SOCKET = 1, SO_REUSEADDR = 2;
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        static extern int setsockopt(IntPtr socket, int level, int name, ref int value, int length);
 
         internal TcpClient Accept()
         {
