@@ -110,6 +110,7 @@ namespace RpcCalTestHarness
             mEquipmentService.DirectIODevices.Add("DUT", dutBase);
             mEquipmentService.DirectIODevices.Add("SA", analyzerSA);
             mEquipmentService.DirectIODevices.Add("LF", analyzerLF);
+            mEquipmentService.DirectIODevices.Add("PowerSensor", analyzerLF);
 
             // The same service instances are added to every module, so the logging settings made
             // in Perform apply to whichever module runs.
