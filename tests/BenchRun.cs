@@ -65,6 +65,18 @@ namespace Tests
             return run;
         }
 
+        /// <summary>Each text found after the one before it.</summary>
+        public static void AssertInOrder(string text, params string[] parts)
+        {
+            int at = 0;
+            foreach (string part in parts)
+            {
+                int found = text.IndexOf(part, at, StringComparison.Ordinal);
+                Assert.True(found >= 0, "\"" + part + "\" not found after position " + at + " in:\n" + text);
+                at = found + part.Length;
+            }
+        }
+
         public string Log(string name)
         {
             return File.ReadAllText(Path.Combine(WorkDir, name));

@@ -33,17 +33,6 @@ namespace Tests
             return line.Substring(start.Length).Trim().Split(',').Select(v => Math.Round(double.Parse(v, CultureInfo.InvariantCulture))).ToArray();
         }
 
-        static void AssertInOrder(string text, params string[] parts)
-        {
-            int at = 0;
-            foreach (string part in parts)
-            {
-                int found = text.IndexOf(part, at, StringComparison.Ordinal);
-                Assert.True(found >= 0, "\"" + part + "\" not found after position " + at + " in:\n" + text);
-                at = found + part.Length;
-            }
-        }
-
         static double[] Repeat(double first, double rest, int count)
         {
             return new[] { first }.Concat(Enumerable.Repeat(rest, count - 1)).ToArray();
@@ -56,7 +45,7 @@ namespace Tests
             BenchRun run = BenchRun.Start(PlanBenchWith("RESP? 250 = 4", "RESP? 500 = 0"), null,
                 "--save", "saved.txt", "setflag LogVerbosity Normal", "perform 1 401");
 
-            AssertInOrder(run.FirmwareOutput, "SetPercentComplete 100", "CloseRecord 401 status=1",
+            BenchRun.AssertInOrder(run.FirmwareOutput, "SetPercentComplete 100", "CloseRecord 401 status=1",
                 "DisconnectInstrument SA -> success=True", "Perform 1 401 -> True");
             Assert.Contains("Limiting Result at lower band edge of HWC 0", run.Log("LogCal0401.txt"));
             Assert.Equal(Repeat(7000, 5000, 13), Values(run, "MID: SWEPT_AMPL_00"));
@@ -74,7 +63,7 @@ namespace Tests
             string log = run.Log("LogCal0401.txt");
 
             // hwc 0's 8 attens and hwc 2's first: 9 of 24 steps, then the run stops.
-            AssertInOrder(run.FirmwareOutput, "SetPercentComplete 37", "CloseRecord 401 status=0", "DisconnectInstrument SA");
+            BenchRun.AssertInOrder(run.FirmwareOutput, "SetPercentComplete 37", "CloseRecord 401 status=0", "DisconnectInstrument SA");
             Assert.DoesNotContain("SetPercentComplete 41", run.FirmwareOutput);
             Assert.Contains("Result at 2000000000 Hz is fails limit of -53000<47999.9", log);
             Assert.Contains("Cal/Test Status:    FAILED", log);
@@ -93,7 +82,7 @@ namespace Tests
             string saved = run.Log("saved.txt");
 
             Assert.Contains("CloseRecord 404 status=1", run.FirmwareOutput);
-            AssertInOrder(run.Log("LogCal0404.txt"), "Setting Mod Scale to: 0.7079", "Setting Mod Scale to: 0.7943",
+            BenchRun.AssertInOrder(run.Log("LogCal0404.txt"), "Setting Mod Scale to: 0.7079", "Setting Mod Scale to: 0.7943",
                 "Setting Mod Scale to: 0.8912", "Setting Mod Scale to: 0.7079", "Cal/Test Status:    PASSED");
             // Swept at -3 dBFS: 1000 mdB, less atten 0's correction (10000), plus each atten's own.
             Assert.Equal(Repeat(1000, 1000, 13), Values(run, "MID: SWEPT_AMPL_00"));

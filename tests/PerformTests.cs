@@ -24,10 +24,10 @@ namespace Tests
 
             string fw = run.FirmwareOutput;
             Assert.Contains("Perform 1 9999 -> False", fw);
-            AssertInOrder(fw, "OpenLog \"LogCal0803.txt\" append=False -> success=True", "OpenRecord 803 -> success=True",
+            BenchRun.AssertInOrder(fw, "OpenLog \"LogCal0803.txt\" append=False -> success=True", "OpenRecord 803 -> success=True",
                 "ReportStatus 1", "CloseRecord 803 status=1 -> success=True", "CloseLog -> success=True",
                 "DisconnectInstrument LF -> success=True", "Perform 1 803 -> True");
-            AssertInOrder(run.Log("LogCal0803.txt"), "Start Timestamp: ", "Logfile Name:       TBirdCalibrationModuleClass0803Log.txt",
+            BenchRun.AssertInOrder(run.Log("LogCal0803.txt"), "Start Timestamp: ", "Logfile Name:       TBirdCalibrationModuleClass0803Log.txt",
                 "Module Name:        Agilent.CalTest.TBirdCalibration", "Module Description: ", "Test Name:          Power Sensor A Zero",
                 "Instrument: Maker,N5182B,SN1,B.01.00", "Options: UNT",
                 "Stop Timestamp: ", "Elapsed Time:", "Cal/Test Status:    PASSED");
@@ -41,7 +41,7 @@ namespace Tests
                 "perform 1 803", "setflag \"LF Channel\" B", "perform 1 803");
 
             string fw = run.FirmwareOutput;
-            AssertInOrder(fw, "ReportStatus 0", "CloseRecord 803 status=0", "Perform 1 803 -> True",
+            BenchRun.AssertInOrder(fw, "ReportStatus 0", "CloseRecord 803 status=0", "Perform 1 803 -> True",
                 "SetFlag \"LF Channel\" \"B\" -> True", "ReportStatus 1", "CloseRecord 803 status=1", "Perform 1 803 -> True");
             Assert.DoesNotContain("OpenLog", fw);
             Assert.False(File.Exists(Path.Combine(run.WorkDir, "LogCal0803.txt")));
@@ -55,7 +55,7 @@ namespace Tests
                 "setflag StopOnFail true", "perform 1 803", "perform 1 803");
 
             string dialog = "ShowDialog \"Operation Number 803 'Power Sensor A Zero' is reporting the following error:\\n";
-            AssertInOrder(run.FirmwareOutput, dialog, "keys=\"Yes\",\"No\",\"\",\"\",\"\" -> choice=1",
+            BenchRun.AssertInOrder(run.FirmwareOutput, dialog, "keys=\"Yes\",\"No\",\"\",\"\",\"\" -> choice=1",
                 "ReportStatus 2", "CloseRecord 803 status=2", dialog, "-> choice=2", "ReportStatus 0", "CloseRecord 803 status=0");
         }
 
@@ -74,7 +74,7 @@ namespace Tests
             try
             {
                 Assert.True(TBirdCalUtils.checkInstErrors(dut));
-                AssertInOrder(log.Text.ToString(), "Error  1: -113,\"Undefined header\"\n", "Error  2: -113,\"Undefined header\"\n");
+                BenchRun.AssertInOrder(log.Text.ToString(), "Error  1: -113,\"Undefined header\"\n", "Error  2: -113,\"Undefined header\"\n");
                 Assert.DoesNotContain("Error  3", log.Text.ToString());
 
                 log.Text.Clear();
@@ -103,18 +103,6 @@ namespace Tests
             Assert.Equal("Sequence", record.Name);
             Assert.Equal("/", record.FieldPath);
             module.Dispose();
-        }
-
-        /// <summary>Each text found after the one before it.</summary>
-        static void AssertInOrder(string text, params string[] parts)
-        {
-            int at = 0;
-            foreach (string part in parts)
-            {
-                int found = text.IndexOf(part, at, StringComparison.Ordinal);
-                Assert.True(found >= 0, "\"" + part + "\" not found after position " + at + " in:\n" + text);
-                at = found + part.Length;
-            }
         }
 
         /// <summary>The DUT's SCPI straight to a bench.</summary>

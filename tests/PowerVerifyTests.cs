@@ -16,7 +16,7 @@ namespace Tests
             BenchRun run = BenchRun.Start(BenchRun.ExampleBenchWith("[LF] CAL2:AUTO? = 1"), null,
                 "perform 1 805", "setflag \"LF Channel\" B", "perform 1 806");
 
-            InOrder(run.FirmwareOutput, "ReportStatus 1", "CloseRecord 805 status=1", "ReportStatus 0", "CloseRecord 806 status=0");
+            BenchRun.AssertInOrder(run.FirmwareOutput, "ReportStatus 1", "CloseRecord 805 status=1", "ReportStatus 0", "CloseRecord 806 status=0");
         }
 
         [Fact]
@@ -27,11 +27,11 @@ namespace Tests
 
             // FREQ? MAX 6000: 50 .. 5850 MHz, 30 points at +10 dBm then at 0 dBm.
             Assert.Equal(60, Regex.Matches(log, "^Freq_MHz: ", RegexOptions.Multiline).Count);
-            InOrder(log, "Freq_MHz: 50 ", "Set Power: 10 ", "Freq_MHz: 5850 ", "Freq_MHz: 50 ", "Set Power: 0 ", "Freq_MHz: 5850 ",
+            BenchRun.AssertInOrder(log, "Freq_MHz: 50 ", "Set Power: 10 ", "Freq_MHz: 5850 ", "Freq_MHz: 50 ", "Set Power: 0 ", "Freq_MHz: 5850 ",
                 "Cal/Test Status:    PASSED");
             Assert.Equal(Enumerable.Range(0, 61).Select(k => k * 100 / 60),
                 Regex.Matches(run.FirmwareOutput, @"SetPercentComplete (\d+)").Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)));
-            InOrder(run.FirmwareOutput, "SetPercentComplete 100", "ReportStatus 1", "CloseRecord 801 status=1");
+            BenchRun.AssertInOrder(run.FirmwareOutput, "SetPercentComplete 100", "ReportStatus 1", "CloseRecord 801 status=1");
         }
 
         [Fact]
@@ -42,16 +42,16 @@ namespace Tests
 
             BenchRun goOn = BenchRun.Start(bench, null, "setflag LogVerbosity Normal", "perform 1 801");
             string log = goOn.Log("LogCal0801.txt");
-            InOrder(goOn.FirmwareOutput, "ShowDialog \"" + fail + "\"", "ErrorReport 'Err_Cal_Power_Verify_Failure', '" + fail + "'",
+            BenchRun.AssertInOrder(goOn.FirmwareOutput, "ShowDialog \"" + fail + "\"", "ErrorReport 'Err_Cal_Power_Verify_Failure', '" + fail + "'",
                 "ShowDialog \"Power out of spec-> Freq_MHz: 1050    Set Power: 0 ", "ReportStatus 0", "CloseRecord 801 status=0");
             Assert.Equal(2, Regex.Matches(log, @"\+-1 FAIL").Count);
-            InOrder(log, fail, "Freq_MHz: 1050 ", "Freq_MHz: 1250 ", "Cal/Test Status:    FAILED");
+            BenchRun.AssertInOrder(log, fail, "Freq_MHz: 1050 ", "Freq_MHz: 1250 ", "Cal/Test Status:    FAILED");
 
             BenchRun stop = BenchRun.Start(bench, null, "--answer", "1", "--answer", "2", "setflag LogVerbosity Normal", "perform 1 801");
             log = stop.Log("LogCal0801.txt");
-            InOrder(stop.FirmwareOutput, "-> choice=2", "ErrorReport 'Err_Cal_Power_Verify_Failure'",
+            BenchRun.AssertInOrder(stop.FirmwareOutput, "-> choice=2", "ErrorReport 'Err_Cal_Power_Verify_Failure'",
                 "ErrorReport 'Err_Cal_Power_Verify_Aborted'", "ReportStatus 2");
-            InOrder(log, fail, "Freq_MHz: 1050 ", "Power Verify Aborted by user", "Cal/Test Status:    ABORTED");
+            BenchRun.AssertInOrder(log, fail, "Freq_MHz: 1050 ", "Power Verify Aborted by user", "Cal/Test Status:    ABORTED");
             Assert.DoesNotContain("Freq_MHz: 1250 ", log);
         }
 
@@ -63,16 +63,16 @@ namespace Tests
             string low = "Insufficient power (-35 dBm) for the sensor to make an accurate measurement Test will abort";
 
             BenchRun run = BenchRun.Start(bench, null, "setflag LogVerbosity Normal", "perform 1 801");
-            InOrder(run.FirmwareOutput, Connect, "ShowDialog \"" + low + "\"", "ErrorReport 'Err_Cal_Power_Verify_Aborted', '" + low + "'",
+            BenchRun.AssertInOrder(run.FirmwareOutput, Connect, "ShowDialog \"" + low + "\"", "ErrorReport 'Err_Cal_Power_Verify_Aborted', '" + low + "'",
                 "ReportStatus 2");
-            InOrder(run.Log("LogCal0801.txt"), low, "Cal/Test Status:    ABORTED");
+            BenchRun.AssertInOrder(run.Log("LogCal0801.txt"), low, "Cal/Test Status:    ABORTED");
             Assert.DoesNotContain("Freq_MHz:", run.Log("LogCal0801.txt"));
 
             BenchRun dual = BenchRun.Start(bench + "[LF] SENS1:DUAL? = 1\n", null, "--answer", "2", "setflag LogVerbosity Normal", "perform 1 801");
             string log = dual.Log("LogCal0801.txt");
-            InOrder(dual.FirmwareOutput, Connect, "-> choice=2", "ErrorReport 'Err_Cal_Power_Verify_Aborted'", "ReportStatus 2");
+            BenchRun.AssertInOrder(dual.FirmwareOutput, Connect, "-> choice=2", "ErrorReport 'Err_Cal_Power_Verify_Aborted'", "ReportStatus 2");
             Assert.DoesNotContain("Insufficient", dual.FirmwareOutput);
-            InOrder(log, "Power Verify Aborted by user", "Cal/Test Status:    ABORTED");
+            BenchRun.AssertInOrder(log, "Power Verify Aborted by user", "Cal/Test Status:    ABORTED");
             Assert.DoesNotContain("Freq_MHz:", log);
         }
 
@@ -83,22 +83,10 @@ namespace Tests
                 "setflag LogVerbosity Normal", "perform 1 802", "perform 1 801");
             string fw = run.FirmwareOutput, perform802 = fw.Substring(0, fw.IndexOf("Perform 1 802", StringComparison.Ordinal));
 
-            InOrder(perform802, "ShowDialog \"This sensor does not have a channel B, please try again with channel set to A.    This test will abort\"",
+            BenchRun.AssertInOrder(perform802, "ShowDialog \"This sensor does not have a channel B, please try again with channel set to A.    This test will abort\"",
                 "ReportStatus 2", "CloseRecord 802 status=2");
             Assert.DoesNotContain(Connect, perform802);
-            InOrder(fw, "Perform 1 802", Connect, "ReportStatus 1", "CloseRecord 801 status=1");
-        }
-
-        /// <summary>Each text found after the one before it.</summary>
-        internal static void InOrder(string text, params string[] parts)
-        {
-            int at = 0;
-            foreach (string part in parts)
-            {
-                int found = text.IndexOf(part, at, StringComparison.Ordinal);
-                Assert.True(found >= 0, "\"" + part + "\" not found after position " + at + " in:\n" + text);
-                at = found + part.Length;
-            }
+            BenchRun.AssertInOrder(fw, "Perform 1 802", Connect, "ReportStatus 1", "CloseRecord 801 status=1");
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Tests
                 "--save", "saved.txt", "perform 1 807");
             string saved = run.Log("saved.txt");
 
-            PowerVerifyTests.InOrder(run.FirmwareOutput, "ShowDialog \"   Connection Instructions:", "SetPercentComplete 0",
+            BenchRun.AssertInOrder(run.FirmwareOutput, "ShowDialog \"   Connection Instructions:", "SetPercentComplete 0",
                 "SetPercentComplete 33", "SetPercentComplete 66", "SetPercentComplete 100", "ReportStatus 1", "CloseRecord 807 status=1");
             Assert.Equal(0, Saved(saved, "CORR:FLAT:PAIR? 1000000000"), 9);
             Assert.Equal(-0.7, Saved(saved, "CORR:FLAT:PAIR? 3000000000"), 9);
@@ -29,8 +29,8 @@ namespace Tests
             BenchRun run = BenchRun.Start(null, null, "--answer", "2", "--save", "saved.txt", "setflag LogVerbosity Normal", "perform 1 808");
             string saved = run.Log("saved.txt");
 
-            PowerVerifyTests.InOrder(run.FirmwareOutput, "-> choice=2", "ReportStatus 2", "CloseRecord 808 status=2");
-            PowerVerifyTests.InOrder(run.Log("LogCal0808.txt"), "Test Name:          User Flatness Channel B cal", "Cal/Test Status:    ABORTED");
+            BenchRun.AssertInOrder(run.FirmwareOutput, "-> choice=2", "ReportStatus 2", "CloseRecord 808 status=2");
+            BenchRun.AssertInOrder(run.Log("LogCal0808.txt"), "Test Name:          User Flatness Channel B cal", "Cal/Test Status:    ABORTED");
             Assert.DoesNotContain("SetPercentComplete", run.FirmwareOutput);
             Assert.DoesNotContain("CORR:FLAT:PAIR", saved);
             Assert.DoesNotContain("SENS1:FREQ", saved);
@@ -45,7 +45,7 @@ namespace Tests
             string low = "Insufficient power (-40 dBm) for the sensor to make an accurate measurement Test will abort";
 
             BenchRun run = BenchRun.Start(bench, null, "--save", "saved.txt", "perform 1 807");
-            PowerVerifyTests.InOrder(run.FirmwareOutput, "ShowDialog \"" + low + "\"",
+            BenchRun.AssertInOrder(run.FirmwareOutput, "ShowDialog \"" + low + "\"",
                 "ErrorReport 'Err_Cal_Power_Verify_Aborted', '" + low + "'", "ReportStatus 2");
             Assert.DoesNotContain("CORR:FLAT:PAIR", run.Log("saved.txt"));
 
