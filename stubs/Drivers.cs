@@ -238,12 +238,10 @@ namespace Agilent.Etms.DutDrivers.SS
             return Scpi.QueryDouble(mDevice, "DIAG:MOD:SCAL:NOM? " + hwc.ToString(CultureInfo.InvariantCulture));
         }
 
-        /// <summary>The state is sent as given ("true"/"false" become 1/0).</summary>
+        /// <summary>The state, "true" or "false", is sent as 1 or 0.</summary>
         public void TemperatureCompStateSet(string state)
         {
-            bool on;
-            string value = bool.TryParse(state, out on) ? Scpi.Bool(on) : state;
-            mDevice.WriteString("DIAG:TEMP:COMP " + value);
+            mDevice.WriteString("DIAG:TEMP:COMP " + Scpi.Bool(bool.Parse(state)));
         }
 
         public void AttenHoldModeSet(string mode)
@@ -417,7 +415,6 @@ namespace Agilent.Etms.MeasurementDrivers
         public PowerSensorWithEPM(IDirectIO device)
         {
             mDevice = device;
-            Channel = PwrMtrChannel.ChannelA;
         }
 
         public PwrMtrChannel Channel { get; set; }
@@ -711,16 +708,14 @@ namespace Agilent.CalTest.Common.CommonTypes
     public class PowerMeterMeas
     {
         private readonly IPowerSensor mSensor;
-        private readonly string mName;
 
         /// <summary>
-        /// The last three arguments are the callers' measurement settings; this stand-in reads the
-        /// sensor as it is and does not use them.
+        /// The name and the last three arguments are the callers' measurement settings; this stand-in
+        /// reads the sensor as it is and does not use them.
         /// </summary>
         public PowerMeterMeas(IPowerSensor sensor, string name, double arg2, bool arg3, int arg4)
         {
             mSensor = sensor;
-            mName = name;
         }
 
         /// <summary>Tunes the sensor's frequency correction, then reads the power (dBm).</summary>

@@ -66,7 +66,8 @@ namespace Agilent.CalTest.ModuleCommon
 
     /// <summary>
     /// A service container. GetService returns the first added service that is an instance of the
-    /// type. Every module owns a configuration service, added first.
+    /// type, else the module's sub-module service when it is one. Every module owns a configuration
+    /// service, added first.
     /// </summary>
     public abstract class CalTestModule
     {
@@ -90,7 +91,13 @@ namespace Agilent.CalTest.ModuleCommon
             {
                 if (serviceType.IsInstanceOfType(service)) return service;
             }
-            return GetOwnedService(serviceType);
+            Type subModuleType = typeof(Agilent.CalTest.Common.Services.SubModuleService);
+            if (serviceType.IsAssignableFrom(subModuleType) || subModuleType.IsAssignableFrom(serviceType))
+            {
+                object service = SitedSubModuleService();
+                if (serviceType.IsInstanceOfType(service)) return service;
+            }
+            return null;
         }
 
         /// <summary>Hands the module to the services that need it.</summary>
@@ -100,10 +107,18 @@ namespace Agilent.CalTest.ModuleCommon
             if (service is SequenceService) ((SequenceService)service).mModule = this;
         }
 
-        /// <summary>Services a module makes on demand rather than holding in its list.</summary>
-        internal virtual object GetOwnedService(Type serviceType)
+        /// <summary>Made on demand rather than held in the list; the base has none.</summary>
+        protected virtual Agilent.CalTest.Common.Services.SubModuleService SubModuleService
         {
-            return null;
+            get { return null; }
+        }
+
+        /// <summary>The module's sub-module service, sited with the module's configuration service.</summary>
+        internal Agilent.CalTest.Common.Services.SubModuleService SitedSubModuleService()
+        {
+            Agilent.CalTest.Common.Services.SubModuleService service = SubModuleService;
+            if (service != null) service.SetConfigurationService(mConfigurationService);
+            return service;
         }
     }
 
@@ -114,7 +129,6 @@ namespace Agilent.CalTest.ModuleCommon
     public class TmrCalTestModule : CalTestModule
     {
         private Dictionary<int, Type> mAlgorithmTypes;
-        private Agilent.CalTest.Common.Services.SubModuleService mOwnSubModuleService;
 
         public TmrCalTestModule()
         {
@@ -210,35 +224,6 @@ namespace Agilent.CalTest.ModuleCommon
         #endregion
 
         #region Services
-        protected virtual Agilent.CalTest.Common.Services.SubModuleService SubModuleService
-        {
-            get
-            {
-                if (mOwnSubModuleService == null)
-                    mOwnSubModuleService = new Agilent.CalTest.Common.Services.SubModuleService((IEquipmentService)GetService(typeof(IEquipmentService)));
-                return mOwnSubModuleService;
-            }
-        }
-
-        /// <summary>The module's sub-module service, sited with the module's configuration service.</summary>
-        internal Agilent.CalTest.Common.Services.SubModuleService SitedSubModuleService()
-        {
-            Agilent.CalTest.Common.Services.SubModuleService service = SubModuleService;
-            if (service != null) service.SetConfigurationService(mConfigurationService);
-            return service;
-        }
-
-        internal override object GetOwnedService(Type serviceType)
-        {
-            Type baseType = typeof(Agilent.CalTest.Common.Services.SubModuleService);
-            if (serviceType.IsAssignableFrom(baseType) || baseType.IsAssignableFrom(serviceType))
-            {
-                object service = SitedSubModuleService();
-                if (serviceType.IsInstanceOfType(service)) return service;
-            }
-            return null;
-        }
-
         protected IRunInfoService RunInfoService
         {
             get { return (IRunInfoService)GetService(typeof(IRunInfoService)); }
@@ -280,12 +265,10 @@ namespace Agilent.CalTest.ModuleCommon
         /// Outcome Pass/Fail/Abort gives Passed/Failed/Aborted. An exception goes to the sequence
         /// service's CheckOnError: Failed when it returns, Aborted when it throws. A Failed outcome
         /// goes to CheckOnFail: Aborted when it throws. An abort from the pause service: Aborted.
-        /// An unknown id answers Failed and runs nothing.
         /// </summary>
         public CalTestStatusEnum Perform(int operationId, object[] parameters)
         {
-            Type type;
-            if (!AlgorithmTypes.TryGetValue(operationId, out type)) return CalTestStatusEnum.Failed;
+            Type type = AlgorithmTypes[operationId];
 
             foreach (Type serviceType in new[] { typeof(StatusService), typeof(SequenceService) })
             {
@@ -367,9 +350,6 @@ namespace Agilent.CalTest.ModuleCommon
         }
         #endregion
 
-        public virtual void Dispose()
-        {
-            if (mOwnSubModuleService != null) mOwnSubModuleService.Dispose();
-        }
+        public virtual void Dispose() { }
     }
 }

@@ -196,9 +196,10 @@ namespace Agilent.CalTest.ModuleCommon
         }
 
         /// <summary>
-        /// End of the operation: the arrays still held are written when it passed, then (also when
-        /// arrays were committed during the operation) ApplyCalArrays and PersistCalArrays; when it did not, they are restored (flag
-        /// RestoreOriginalDataOnAbortOrFail "true"; those changed, then ApplyCalArrays) or left as they are.
+        /// End of the operation: the arrays still held are written when it passed; when it did not, they
+        /// are restored (flag RestoreOriginalDataOnAbortOrFail "true"; those changed) or left as they are.
+        /// Then ApplyCalArrays and PersistCalArrays when the operation wrote arrays (committed during it,
+        /// or held ones on a pass), else ApplyCalArrays alone when arrays were restored.
         /// </summary>
         internal void FinishCalArrays(bool passed)
         {
@@ -208,7 +209,7 @@ namespace Agilent.CalTest.ModuleCommon
                 if (passed) WriteHeldArray(held.Key, held.Value.Values, held.Value.Original.Count);
                 else if (restore && Restore(held.Key, held.Value)) written = true;
             }
-            if (passed && (mHeldArrays.Count > 0 || mCommitted)) { ApplyCalArrays(); PersistCalArrays(); }
+            if (mCommitted || (passed && mHeldArrays.Count > 0)) { ApplyCalArrays(); PersistCalArrays(); }
             else if (written) ApplyCalArrays();
             mHeldArrays.Clear();
         }

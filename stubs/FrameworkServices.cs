@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Agilent.CalTest.ModuleCommon;
 using Agilent.Gondor.Base;
-using Agilent.TMDeveloper.ComponentModel;
 
 namespace Agilent.CalTest.ModuleCommon
 {
@@ -212,31 +211,21 @@ namespace Agilent.CalTest.ModuleCommon
 
     public class RunInfoService : IRunInfoService
     {
-        public RunInfoService()
-        {
-            CurrentFieldPath = RootFieldPath;
-        }
-
         public string CurrentFieldPath { get; set; }
         public string RootFieldPath { get { return "/"; } }
     }
 
-    /// <summary>One results record: opened under the run info's current field path, holding values and nested records.</summary>
+    /// <summary>One results record: its name and the run info's current field path when it was opened.</summary>
     public class ResultRecord
     {
         public string Name;
-        public string Type;
         public string FieldPath;
-        public object Parent;
-        public readonly List<KeyValuePair<string, object>> Values = new List<KeyValuePair<string, object>>();
-        public readonly Dictionary<string, string> Units = new Dictionary<string, string>();
-        public readonly List<ResultRecord> Children = new List<ResultRecord>();
     }
 
     /// <summary>
-    /// Results in memory. Open starts a record for the requestor (nested in its open one, if any);
-    /// AddValue goes to the requestor's innermost open record; Publish closes that record and adds it
-    /// to Published.
+    /// Results in memory. Open starts a record for the requestor (inside its open one, if any);
+    /// AddValue keeps nothing; Publish closes the requestor's innermost open record and adds it to
+    /// Published.
     /// </summary>
     public class ResultsService : IResultsService
     {
@@ -259,25 +248,12 @@ namespace Agilent.CalTest.ModuleCommon
         {
             Stack<ResultRecord> open;
             if (!mOpen.TryGetValue(requestor, out open)) mOpen[requestor] = open = new Stack<ResultRecord>();
-            ResultRecord record = new ResultRecord { Name = name, Type = type, Parent = parent, FieldPath = mRunInfo == null ? null : mRunInfo.CurrentFieldPath };
-            if (open.Count > 0) open.Peek().Children.Add(record);
-            open.Push(record);
+            open.Push(new ResultRecord { Name = name, FieldPath = mRunInfo == null ? null : mRunInfo.CurrentFieldPath });
         }
 
-        public void AddValue(object requestor, string name, object value, params Attribute[] attributes)
-        {
-            UnitsAttribute units = attributes == null ? null : attributes.OfType<UnitsAttribute>().FirstOrDefault();
-            AddValue(requestor, name, value, units == null ? null : units.Units);
-        }
+        public void AddValue(object requestor, string name, object value, params Attribute[] attributes) { }
 
-        public void AddValue(object requestor, string name, object value, string units)
-        {
-            Stack<ResultRecord> open;
-            if (!mOpen.TryGetValue(requestor, out open) || open.Count == 0)
-                throw new InvalidOperationException("No results record is open for " + requestor);
-            open.Peek().Values.Add(new KeyValuePair<string, object>(name, value));
-            if (units != null) open.Peek().Units[name] = units;
-        }
+        public void AddValue(object requestor, string name, object value, string units) { }
 
         public void Publish(object requestor)
         {
@@ -291,8 +267,8 @@ namespace Agilent.CalTest.ModuleCommon
 namespace Agilent.CalTest.Common.Services
 {
     /// <summary>
-    /// Hands out the drivers ("sub-modules") of an operation by name, made from the equipment
-    /// service's devices and cached by name. The module sites it with its configuration service.
+    /// Hands out the drivers ("sub-modules") of an operation by name, cached by name; a derived class
+    /// makes them from the equipment service's devices. The module sites it with its configuration service.
     /// </summary>
     public class SubModuleService : IDisposable
     {
@@ -324,18 +300,10 @@ namespace Agilent.CalTest.Common.Services
             return null;
         }
 
-        /// <summary>The cached driver, else the equipment service's device of that name and type (cached).</summary>
+        /// <summary>The base: the cached driver of that name, or null (or an exception when asked for).</summary>
         public virtual object GetSubmodule(object requestor, string moduleName, Type type, bool throwException)
         {
-            object driver = GetSubmodule(requestor, moduleName, false);
-            if (driver == null && mEquipmentService != null)
-            {
-                driver = mEquipmentService.GetDevice(moduleName, type);
-                if (driver != null) mDriverDictionary[moduleName] = driver;
-            }
-            if (driver == null && throwException)
-                throw new Exception(string.Format("SubModuleService could not find {0} of type {1}", moduleName, type.Name));
-            return driver;
+            return GetSubmodule(requestor, moduleName, throwException);
         }
 
         public object GetSubmodule(object requestor, string moduleName, Type type)
@@ -349,10 +317,9 @@ namespace Agilent.CalTest.Common.Services
             mDriverDictionary.Clear();
         }
 
-        /// <summary>Disposes the cached drivers that are disposable and forgets them all.</summary>
+        /// <summary>Forgets the cached drivers (none of them is disposable).</summary>
         public void Dispose()
         {
-            foreach (IDisposable driver in mDriverDictionary.Values.OfType<IDisposable>()) driver.Dispose();
             ReleaseDrivers();
         }
     }

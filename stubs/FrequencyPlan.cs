@@ -50,7 +50,7 @@ namespace Agilent.Etms.DutDrivers.SS
             }
             foreach (KeyValuePair<string, List<double>> modeArray in hwcToFreqModes)
             {
-                int mode = FrequencyModeOf(modeArray.Key, hwcToFreqModes);
+                int mode = FrequencyModeOf(modeArray.Key);
                 for (int band = 0; band < modeArray.Value.Count; band++)
                 {
                     int hwc = Convert.ToInt32(modeArray.Value[band]);
@@ -71,20 +71,7 @@ namespace Agilent.Etms.DutDrivers.SS
             List<double> indices = CalArrayRead("MID: SWEPT_PATH_INDICES");
             List<double> freqs = CalArrayRead("MID: SWEPT_PATH_FREQ");
 
-            calFreqsByHwc = new Dictionary<int, List<double>>();
-            resultFreqsByHwc = new Dictionary<int, List<double>>();
-            for (int hwc = 0; hwc < indices.Count; hwc++)
-            {
-                if ((hwc < freqStart.Count) && (freqStart[hwc] < 0))
-                    continue;
-                if (!frequencyModesByHwc.ContainsKey(hwc))
-                    continue;
-                List<double> slice = Slice(freqs, indices, hwc);
-                if (slice.Count == 0)
-                    continue;
-                calFreqsByHwc.Add(hwc, slice);
-                resultFreqsByHwc.Add(hwc, new List<double>(slice));
-            }
+            FillSlices(freqStart, indices, freqs, frequencyModesByHwc, out calFreqsByHwc, out resultFreqsByHwc);
             totalPathCalFrequencies = freqs.Count;
         }
 
@@ -112,20 +99,7 @@ namespace Agilent.Etms.DutDrivers.SS
             List<double> indices = CalArrayRead(GetSingleArrayNameMatchingExpression("OUTPUT_ATTEN_INDICES"));
             List<double> freqs = CalArrayRead(GetSingleArrayNameMatchingExpression(@"OUTPUT_ATTEN_FREQ\b"));
 
-            attenCalFreqs = new Dictionary<int, List<double>>();
-            attenResultFreqs = new Dictionary<int, List<double>>();
-            for (int attenBand = 0; attenBand < indices.Count; attenBand++)
-            {
-                if ((attenBand < freqStart.Count) && (freqStart[attenBand] < 0))
-                    continue;
-                if (!hwcByAttenBand.ContainsKey(attenBand))
-                    continue;
-                List<double> slice = Slice(freqs, indices, attenBand);
-                if (slice.Count == 0)
-                    continue;
-                attenCalFreqs.Add(attenBand, slice);
-                attenResultFreqs.Add(attenBand, new List<double>(slice));
-            }
+            FillSlices(freqStart, indices, freqs, hwcByAttenBand, out attenCalFreqs, out attenResultFreqs);
             totalAttenFreqs = freqs.Count;
         }
 
@@ -149,7 +123,7 @@ namespace Agilent.Etms.DutDrivers.SS
 
             foreach (KeyValuePair<string, List<double>> modeArray in hwcToFreqModes)
             {
-                int mode = FrequencyModeOf(modeArray.Key, hwcToFreqModes);
+                int mode = FrequencyModeOf(modeArray.Key);
                 for (int band = 0; band < modeArray.Value.Count; band++)
                 {
                     int hwc = Convert.ToInt32(modeArray.Value[band]);
@@ -243,13 +217,34 @@ namespace Agilent.Etms.DutDrivers.SS
             return hwcToFreqModes;
         }
 
-        /// <summary>The n of a ..._HW_MODE_n name; the array's position when the name ends in no number.</summary>
-        private static int FrequencyModeOf(string arrayName, Dictionary<string, List<double>> hwcToFreqModes)
+        /// <summary>The n of a ..._HW_MODE_n name.</summary>
+        private static int FrequencyModeOf(string arrayName)
         {
-            Match number = Regex.Match(arrayName, @"(\d+)\s*$");
-            if (number.Success)
-                return Convert.ToInt32(number.Groups[1].Value);
-            return new List<string>(hwcToFreqModes.Keys).IndexOf(arrayName);
+            return Convert.ToInt32(Regex.Match(arrayName, @"(\d+)\s*$").Groups[1].Value);
+        }
+
+        /// <summary>
+        /// Each entry's slice of <paramref name="freqs"/> as its cal frequencies and (a copy) its result
+        /// frequencies; an entry not used (negative start), not in <paramref name="used"/> or with no
+        /// frequencies is left out.
+        /// </summary>
+        private static void FillSlices(List<double> freqStart, List<double> indices, List<double> freqs, Dictionary<int, List<int>> used,
+            out Dictionary<int, List<double>> calFreqs, out Dictionary<int, List<double>> resultFreqs)
+        {
+            calFreqs = new Dictionary<int, List<double>>();
+            resultFreqs = new Dictionary<int, List<double>>();
+            for (int entry = 0; entry < indices.Count; entry++)
+            {
+                if ((entry < freqStart.Count) && (freqStart[entry] < 0))
+                    continue;
+                if (!used.ContainsKey(entry))
+                    continue;
+                List<double> slice = Slice(freqs, indices, entry);
+                if (slice.Count == 0)
+                    continue;
+                calFreqs.Add(entry, slice);
+                resultFreqs.Add(entry, new List<double>(slice));
+            }
         }
 
         /// <summary>Entry <paramref name="index"/>'s slice of <paramref name="values"/>: from its start index to the next one.</summary>

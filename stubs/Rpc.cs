@@ -55,11 +55,10 @@ namespace Agilent.SS.Host.Compact.Rpc
             }
             client.NoDelay = true;
             m_client = client;
-            m_peerAddress = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString();
             return true;
         }
 
-        /// <summary>The address of the connected peer (last accepted client, or the server); null before any.</summary>
+        /// <summary>The address of the connected peer (the last client accepted); null before any.</summary>
         public string GetClientIPAddress()
         {
             return m_peerAddress;

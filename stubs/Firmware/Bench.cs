@@ -11,7 +11,7 @@
 // folded: "SYSTem:ERRor?" becomes "SYSTEM:ERROR?", not "SYST:ERR?".
 //
 // A command `HEADER ARG,REST` stores `HEADER? ARG = REST`, a command `HEADER VALUE` stores
-// `HEADER? = VALUE`; a command without a value does nothing (except SYST:PRES and *CLS). A query answers its
+// `HEADER? = VALUE`; a command without a value does nothing (except SYST:PRES). A query answers its
 // stored value, or puts -113,"Undefined header" in that instrument's error queue and answers nothing.
 // Worked out rather than stored: *OPC?, SYST:ERR?, SYST:ERR:COUN?, DIAG:CAL:ARR:CAT?, DIAG:CAL:ARR:SIZE?,
 // DIAG:CAL:ARR:SIZE, DIAG:ABUS?, the readings FETC1?/FETC2? and CALC:MARK1:Y? (output power, dBm) and the
@@ -141,11 +141,6 @@ namespace Firmware
                     if (key.StartsWith(Latch)) unit.Remove(key);
                 return;
             }
-            if (header == "*CLS")
-            {
-                unit.Errors.Clear();
-                return;
-            }
             if (arg.Length == 0) return;
 
             int comma = IndexOutsideQuotes(arg, ',');
@@ -183,7 +178,6 @@ namespace Firmware
                 case "SYST:ERR:COUN?":
                     answer = unit.Errors.Count.ToString(Inv);
                     break;
-                case "FETC?":
                 case "FETC1?":
                 case "FETC2?":
                 case "CALC:MARK1:Y?":
@@ -289,7 +283,7 @@ namespace Firmware
             return double.TryParse(word, NumberStyles.Float, Inv, out value) ? value : absent;
         }
 
-        static string Format(double value)
+        internal static string Format(double value)
         {
             return value.ToString("R", Inv);
         }

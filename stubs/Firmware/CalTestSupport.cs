@@ -76,7 +76,7 @@ namespace Firmware
         {
             success = true;
             Console.WriteLine("WriteRecordWithLimits {0} {1} datum={2} lower={3} upper={4} -> success={5}", operationId,
-                Quote(Text(condition, conditionLength)), Number(datum), Number(lowerLimit), Number(upperLimit), success);
+                Quote(Text(condition, conditionLength)), Bench.Format(datum), Bench.Format(lowerLimit), Bench.Format(upperLimit), success);
         }
 
         public void CloseRecord(int operationId, int status, out bool success)
@@ -180,7 +180,7 @@ namespace Firmware
             return count;
         }
 
-        private static string Text(byte[] bytes, int length)
+        internal static string Text(byte[] bytes, int length)
         {
             if (bytes == null) return "";
             return Encoding.UTF8.GetString(bytes, 0, Math.Min(length, bytes.Length));
@@ -195,11 +195,6 @@ namespace Firmware
         internal static string Quote(string text)
         {
             return "\"" + Escape(text) + "\"";
-        }
-
-        internal static string Number(double value)
-        {
-            return value.ToString("R", CultureInfo.InvariantCulture);
         }
     }
 }

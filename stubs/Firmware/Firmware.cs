@@ -21,13 +21,13 @@
 //   GetServiceCount -> True count=2
 //   GetServiceData 0 -> True name="Core" revision=1 commId=5977
 //   GetServiceData 1 -> True name="CalTest" revision=1 commId=PORT
-//   list:    GetNumOperationIds 1 -> True count=12
-//            GetOperationIds 1 12 -> True numIdsReturned=12 ids=100,101,...   (capacity = count)
+//   list:    GetNumOperationIds 1 -> True count=13
+//            GetOperationIds 1 13 -> True numIdsReturned=13 ids=100,101,...   (capacity = count)
 //            GetOperationIds 1 3 -> True numIdsReturned=3 ids=100,101,401      (capacity 3: the cut)
 //            then for each id of the first GetOperationIds:
 //            GetOperationName 1 100 -> True name="..."
 //            GetOperationGroupName 1 100 -> True name="..."
-//            GetOperationRecoverType 1 100 -> True recoverType=1
+//            GetOperationRecoverType 1 100 -> True recoverType=0
 //   perform: Perform 1 100 -> True
 //   setflag: SetFlag "NAME" "VALUE" -> True
 //   getflag: GetFlag "NAME" -> True value="VALUE"
@@ -83,8 +83,7 @@ namespace Firmware
                 if (benchPath == null) throw new FormatException("no bench");
                 bench = new Bench(benchPath);
             }
-            catch (Exception e) when (e is FormatException || e is OverflowException || e is IndexOutOfRangeException ||
-                e is System.IO.IOException || e is UnauthorizedAccessException)
+            catch (Exception e)
             {
                 Console.Error.WriteLine("error: {0}", e.Message);
                 Console.Error.WriteLine("usage: Firmware.exe BENCH [--logs DIR] [--save FILE] [--answer N]... [--abort] \"COMMAND\" ...");
@@ -210,7 +209,7 @@ namespace Firmware
                         {
                             a = new object[] { opType, id, BufSize, new byte[BufSize], 0 };
                             ok = calTest.Call(call, a);
-                            Console.WriteLine("{0} {1} {2} -> {3} name={4}", call, opType, id, ok, Quote(Text((byte[])a[3], (int)a[4])));
+                            Console.WriteLine("{0} {1} {2} -> {3} name={4}", call, opType, id, ok, Quote(CalTestSupport.Text((byte[])a[3], (int)a[4])));
                         }
                         a = new object[] { opType, id, 0 };
                         ok = calTest.Call("GetOperationRecoverType", a);
@@ -232,15 +231,15 @@ namespace Firmware
                     byte[] flag = Encoding.UTF8.GetBytes(command[1]);
                     a = new object[] { flag, flag.Length, BufSize, new byte[BufSize], 0 };
                     ok = calTest.Call("GetFlag", a);
-                    Console.WriteLine("GetFlag {0} -> {1} value={2}", Quote(command[1]), ok, Quote(Text((byte[])a[3], (int)a[4])));
+                    Console.WriteLine("GetFlag {0} -> {1} value={2}", Quote(command[1]), ok, Quote(CalTestSupport.Text((byte[])a[3], (int)a[4])));
                     break;
                 case "module":
                     a = new object[] { BufSize, new byte[BufSize], 0 };
                     ok = calTest.Call("GetModuleName", a);
-                    Console.WriteLine("GetModuleName -> {0} name={1}", ok, Quote(Text((byte[])a[1], (int)a[2])));
+                    Console.WriteLine("GetModuleName -> {0} name={1}", ok, Quote(CalTestSupport.Text((byte[])a[1], (int)a[2])));
                     a = new object[] { BufSize, new byte[BufSize], 0 };
                     ok = calTest.Call("GetModuleVersion", a);
-                    Console.WriteLine("GetModuleVersion -> {0} version={1}", ok, Quote(Text((byte[])a[1], (int)a[2])));
+                    Console.WriteLine("GetModuleVersion -> {0} version={1}", ok, Quote(CalTestSupport.Text((byte[])a[1], (int)a[2])));
                     break;
             }
         }
@@ -258,11 +257,6 @@ namespace Firmware
         static int Int(string text)
         {
             return int.Parse(text, CultureInfo.InvariantCulture);
-        }
-
-        static string Text(byte[] bytes, int length)
-        {
-            return Encoding.UTF8.GetString(bytes, 0, Math.Min(length, bytes.Length));
         }
 
         /// <summary>The text before the first zero byte (GetServiceData does not say the name's length).</summary>

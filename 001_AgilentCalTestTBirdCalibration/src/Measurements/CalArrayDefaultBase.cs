@@ -84,38 +84,25 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
         {
         }
 
-        #region Members the derived class refines
+        #region Members the derived class implements
 
         /// <summary>
         /// Arrays that are never defaulted.
         /// </summary>
-        public virtual List<string> LockedArrays
+        public abstract List<string> LockedArrays
         {
-            get
-            {
-                return new List<string>();
-            }
+            get;
         }
 
         /// <summary>
         /// True when the defaults of the named group are to be written.
         /// </summary>
-        protected virtual bool IsGroupToDefault(string groupName)
-        {
-            return true;
-        }
+        protected abstract bool IsGroupToDefault(string groupName);
 
         /// <summary>
         /// Sets the status from the arrays that got no default.
         /// </summary>
-        protected virtual void DeterminePassStatus()
-        {
-            foreach (string name in mArraysThatWontBeDefaulted)
-            {
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, string.Format("No default for {0}", name));
-            }
-            UpdateStatus(mArraysThatWontBeDefaulted.Count == 0);
-        }
+        protected abstract void DeterminePassStatus();
 
         #endregion
 

@@ -9,8 +9,9 @@ namespace RpcDrivers
 {
     /// <summary>
     /// Direct IO to the DUT through the firmware's CalTestSupport service: commands go out with
-    /// WriteSCPI and answers come back with ReadSCPI. The harness hands over the client once it
-    /// has opened (HostCalTestRpcDispatch), so no call can be made before that.
+    /// WriteSCPI and answers come back with ReadSCPI. The harness hands over the client on the first
+    /// CalTest call (HostCalTestRpcDispatch), after the firmware attached, so every read and write
+    /// has it.
     /// </summary>
     public class RpcDirectIO : IDirectIO
     {
@@ -51,30 +52,24 @@ namespace RpcDrivers
         /// <summary>
         /// Sends one SCPI message; a line feed is added when the command has none.
         /// </summary>
-        public virtual void WriteString(string command)
+        public void WriteString(string command)
         {
             byte[] commandBytes = Encoding.UTF8.GetBytes(Terminate(command));
-            bool success;
 
-            Client.WriteSCPI(commandBytes, commandBytes.Length, out success);
-
-            if (!success)
-                throw new IOException(String.Format("Sending \"{0}\" to the DUT failed.", command));
+            if (!Send(commandBytes))
+                throw new IOException(String.Format("Sending \"{0}\" to the {1} failed.", command, Name));
         }
 
         /// <summary>
         /// Returns the answer to the last query, without its trailing line feed.
         /// </summary>
-        public virtual string ReadString()
+        public string ReadString()
         {
             byte[] answerBytes = new byte[READ_BUFFER_SIZE];
             int numReturned;
-            bool success;
 
-            Client.ReadSCPI(answerBytes.Length, answerBytes, out numReturned, out success);
-
-            if (!success)
-                throw new IOException("Reading the DUT's answer failed.");
+            if (!Receive(answerBytes, out numReturned))
+                throw new IOException(String.Format("Reading the {0}'s answer failed.", Name));
 
             return ToText(answerBytes, numReturned);
         }
@@ -85,20 +80,34 @@ namespace RpcDrivers
         #region Protected methods
 
         /// <summary>
-        /// The client, or an exception naming the missing link when the harness has not handed
-        /// one over yet.
+        /// The instrument's name in error messages.
         /// </summary>
-        protected CalTestSupportRpcClient Client
+        protected virtual string Name
         {
-            get
-            {
-                if (mTestSupportRpc == null)
-                    throw new InvalidOperationException("No CalTestSupport client: the firmware has not connected yet.");
-                return mTestSupportRpc;
-            }
+            get { return "DUT"; }
         }
 
-        protected static string Terminate(string command)
+        /// <summary>
+        /// Sends the command's bytes; false when the firmware reports a failure.
+        /// </summary>
+        protected virtual bool Send(byte[] command)
+        {
+            bool success;
+            mTestSupportRpc.WriteSCPI(command, command.Length, out success);
+            return success;
+        }
+
+        /// <summary>
+        /// Reads the answer into the buffer; false when the firmware reports a failure.
+        /// </summary>
+        protected virtual bool Receive(byte[] answer, out int numReturned)
+        {
+            bool success;
+            mTestSupportRpc.ReadSCPI(answer.Length, answer, out numReturned, out success);
+            return success;
+        }
+
+        private static string Terminate(string command)
         {
             return command.EndsWith("\n") ? command : command + "\n";
         }
@@ -107,10 +116,9 @@ namespace RpcDrivers
         /// Decodes the returned UTF-8 bytes and drops the trailing line feed (and carriage
         /// return). A count beyond the buffer is clamped to it.
         /// </summary>
-        protected static string ToText(byte[] buffer, int numReturned)
+        private static string ToText(byte[] buffer, int numReturned)
         {
-            int length = Math.Max(0, Math.Min(numReturned, buffer.Length));
-            return Encoding.UTF8.GetString(buffer, 0, length).TrimEnd('\n', '\r');
+            return Encoding.UTF8.GetString(buffer, 0, Math.Min(numReturned, buffer.Length)).TrimEnd('\n', '\r');
         }
 
         #endregion

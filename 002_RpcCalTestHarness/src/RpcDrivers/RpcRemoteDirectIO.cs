@@ -1,8 +1,3 @@
-using System;
-using System.IO;
-using System.Text;
-
-
 namespace RpcDrivers
 {
     /// <summary>
@@ -44,31 +39,25 @@ namespace RpcDrivers
         #endregion
 
 
-        #region IDirectIO members
+        #region Protected methods
 
-        public override void WriteString(string command)
+        protected override string Name
         {
-            byte[] commandBytes = Encoding.UTF8.GetBytes(Terminate(command));
-            bool success;
-
-            Client.WriteInstrumentSCPI((int)mType, commandBytes, commandBytes.Length, out success);
-
-            if (!success)
-                throw new IOException(String.Format("Sending \"{0}\" to the {1} failed.", command, mType));
+            get { return mType.ToString(); }
         }
 
-        public override string ReadString()
+        protected override bool Send(byte[] command)
         {
-            byte[] answerBytes = new byte[READ_BUFFER_SIZE];
-            int numReturned;
             bool success;
+            TestSupportRpc.WriteInstrumentSCPI((int)mType, command, command.Length, out success);
+            return success;
+        }
 
-            Client.ReadInstrumentSCPI((int)mType, answerBytes.Length, answerBytes, out numReturned, out success);
-
-            if (!success)
-                throw new IOException(String.Format("Reading the {0}'s answer failed.", mType));
-
-            return ToText(answerBytes, numReturned);
+        protected override bool Receive(byte[] answer, out int numReturned)
+        {
+            bool success;
+            TestSupportRpc.ReadInstrumentSCPI((int)mType, answer.Length, answer, out numReturned, out success);
+            return success;
         }
 
         #endregion
@@ -77,8 +66,8 @@ namespace RpcDrivers
         #region Public methods
 
         /// <summary>
-        /// Ends the instrument's session. Nothing is done before the firmware has connected, and
-        /// the result is not checked: a session that was never opened has nothing to end.
+        /// Ends the instrument's session. Nothing is done when the instrument never got the client,
+        /// and the result is not checked: a session that was never opened has nothing to end.
         /// </summary>
         public void Disconnect()
         {
