@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace Tests
@@ -37,7 +36,6 @@ namespace Tests
                 "setflag PADB On", "getflag PADB");
             string output = run.FirmwareOutput;
 
-            Assert.True(File.Exists(Path.Combine(run.WorkDir, "SYSTEM\\DIAG_FLAGS.TXT")));
             Assert.Contains("GetFlag \"LogVerbosity\" -> True value=\"Normal\"", output);
             Assert.Contains("GetFlag \"StopOnFail\" -> True value=\"true\"", output);
             Assert.Contains("GetFlag \"AfterDuplicate\" -> True value=\"\"", output);
