@@ -8,7 +8,7 @@ namespace Tests
         [Fact]
         public void ListsTheCalibrationOperationsAndNoOthers()
         {
-            BenchRun run = BenchRun.Start(null, null, "list 1", "list 0", "list 2", "list 5", "module");
+            BenchRun run = BenchRun.Start(null, null, "perform 5 100", "list 1", "list 0", "list 2", "list 5", "module");
             string output = run.FirmwareOutput;
 
             Assert.Contains("GetNumOperationIds 1 -> True count=13", output);
@@ -24,6 +24,9 @@ namespace Tests
             Assert.Contains("GetNumOperationIds 2 -> True count=0", output);
             Assert.Contains("GetNumOperationIds 5 -> False count=0", output);
             Assert.Contains("GetOperationIds 5 3 -> False numIdsReturned=0", output);
+            // An unknown type, even in the first call, selects no module and throws nothing.
+            Assert.Contains("Perform 5 100 -> False", output);
+            Assert.DoesNotContain("Exception", run.HarnessOutput);
             // The harness goes on serving after the unknown type.
             Assert.Contains("GetModuleName -> True", output);
         }

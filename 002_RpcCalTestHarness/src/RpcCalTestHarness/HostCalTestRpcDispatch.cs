@@ -193,7 +193,7 @@ namespace RpcCalTestHarness
 
             // For now, we have no need to remove the service after perform.
 
-            RpcEquipmentService driversService = (RpcEquipmentService)module.GetService(typeof(IEquipmentService));
+            RpcEquipmentService driversService = (RpcEquipmentService)module?.GetService(typeof(IEquipmentService));
 
             if (module != null)
             {
@@ -332,8 +332,8 @@ namespace RpcCalTestHarness
         #region Utility methods
 
         /// <summary>
-        /// On the first call, this also hands g_testSupportRpc to every DirectIO device in the
-        /// shared equipment service.
+        /// On the first call that selects a module, this also hands g_testSupportRpc to every
+        /// DirectIO device in the shared equipment service.
         /// </summary>
         private TmrCalTestModule GetCalTestModule(int opType)
         {
@@ -354,7 +354,7 @@ namespace RpcCalTestHarness
                     break;
             }
 
-            if (!mSessionsHaveTestSupportRpcHandle)
+            if (calTestModule != null && !mSessionsHaveTestSupportRpcHandle)
             {
                 RpcEquipmentService driversService = (RpcEquipmentService)((CalTestModule)calTestModule).GetService(typeof(RpcEquipmentService));
                 foreach (RpcDirectIO direct in driversService.DirectIODevices.Values)

@@ -60,6 +60,7 @@ namespace RpcCalTestHarness
             // module's configuration service.
             ReadDiagFlags();
 
+            WorkingDirectory = Directory.GetCurrentDirectory();
             Initialize();
         }
         #endregion

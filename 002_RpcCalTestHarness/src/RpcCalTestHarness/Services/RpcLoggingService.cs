@@ -57,8 +57,8 @@ namespace RpcCalTestHarness.Services {
 			bool success;
 
 			if (mLogFileOpen) {
-				// Bare line feeds become CR LF; text that already has CR LF ends up with CR CR LF.
-				text = text.Replace("\n", "\r\n");
+				// Bare line feeds become CR LF; text that already has CR LF keeps it.
+				text = text.Replace("\r\n", "\n").Replace("\n", "\r\n");
 				byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
 				HostCalTestRpcDispatch.g_testSupportRpc.WriteLog(bytes, bytes.Length, out success);
 				if (!success) {
@@ -76,9 +76,8 @@ namespace RpcCalTestHarness.Services {
             if (!success) {
                 LogErrorMessage("Error opening record.");
             }
-			// The record counts as open even when the host reported failure, unlike the log flag,
-			// so later writes and CloseRecord still go to the host.
-			mRecordOpen = true;
+			// Like the log flag, the record counts as open only when the host opened it.
+			mRecordOpen = success;
         }
 
         public override void CloseRecord() {
@@ -90,6 +89,7 @@ namespace RpcCalTestHarness.Services {
                 HostCalTestRpcDispatch.g_testSupportRpc.CloseRecord(mOpId, (int)mStatus,
                     out success);
                 if (!success) {
+					LogErrorMessage("Error closing record.");
 				}
 				mRecordOpen = false;
             }
@@ -99,7 +99,7 @@ namespace RpcCalTestHarness.Services {
 			bool success;
 
 			if (mRecordOpen) {
-				text = text.Replace("\n", "\r\n");
+				text = text.Replace("\r\n", "\n").Replace("\n", "\r\n");
 				byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
 				HostCalTestRpcDispatch.g_testSupportRpc.WriteRecord(mOpId, bytes, bytes.Length, out success);
 				if (!success) {

@@ -64,13 +64,13 @@ namespace Agilent.SS.Host.Compact.RpcServices
     {
         /// <summary>
         /// Returns the ASCII bytes that come before the first zero. If the array has no zero at
-        /// all, the result is an empty string rather than the whole array.
+        /// all, the result is the whole array.
         /// </summary>
         public static String ConvertBytesToString(byte[] byteArray)
         {
             // ASCII: 0x00 = Null
             int zeroIndex = Array.IndexOf(byteArray, (byte)0x00);
-            if (zeroIndex < 0) zeroIndex=0;
+            if (zeroIndex < 0) zeroIndex=byteArray.Length;
             return System.Text.Encoding.ASCII.GetString(byteArray, 0, zeroIndex);
         }
     }
