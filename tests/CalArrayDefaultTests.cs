@@ -71,6 +71,20 @@ namespace Tests
         }
 
         [Fact]
+        public void AnHbdBelow5UnitGetsEveryOverrideLineOnPath2Too()
+        {
+            BenchRun run = BenchRun.Start(BenchRun.ExampleBenchWith("DIAG:HWID? \"HBD\" = 4",
+                Array + "HBD: ELEC_ATTEN_VALS\" = 0,10000,20000", Array + "HBD: ELEC_ATTEN_LOOKUP\" = "), null,
+                "--save", "saved.txt", "perform 1 100");
+            string saved = run.Log("saved.txt");
+
+            Assert.Contains(Array + "HBD: MECH_ATTEN_OVERRIDE\" = 10,20", saved);
+            Assert.Contains(Array + "HBD: ELEC_ATTEN_OVERRIDE\" = 5,15", saved);
+            Assert.Contains(Array + "HBD: MECH_ATTEN_2_OVERRIDE\" = 10,20", saved);
+            Assert.Contains(Array + "HBD: ELEC_ATTEN_2_OVERRIDE\" = 5,15", saved);
+        }
+
+        [Fact]
         public void AMalformedLineFailsTheOperationWithItsLineNumber()
         {
             // One HW_MODE array fewer than the band file's hwc columns: its first data line (10) does not parse.

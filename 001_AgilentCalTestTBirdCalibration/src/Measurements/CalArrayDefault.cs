@@ -268,6 +268,10 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
                 // Renaming the resource is only for the error message, so a failure names the path
                 // 2 pass.
                 resourceName = "aCalculatedAtten2Override";
+                // The first pass read the file to its end: read it again up to the first data line.
+                fileContents.BaseStream.Position = 0;
+                fileContents.DiscardBufferedData();
+                for (int i = 0; i < lineNumber; i++) ReadLine(fileContents);
 
                 arrays = AttenOverrideConfigurationSet(mechAttenOverride, elecAttenOverride, resourceName, line, lineNumber, fileContents, arrays);
             }

@@ -257,12 +257,12 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
                 GetPathCorrectionData(actualHardwarePathAtten, out acData, out dcData);
                 // Subtracting the correction at the found attenuator leaves a delta that does not
                 // depend on the attenuator setting.
-                mDeltaByHwc[hwc].AddRange(ArrayMath.MathOperation(tempResults, acData[hwc], '-'));
+                mDeltaByHwc[hwc].AddRange(ArrayMath.MathOperation(tempResults, ArrayMath.ResampleArray(ResultFreqsByHwc[hwc], acData[hwc], CalFreqsByHwc[hwc]), '-'));
             }
             GetPathCorrectionData(atten, out var acDataFinal, out var dcDataFinal);
-            // Adds back the correction for the requested attenuator; both lists must be the same
-            // length as the cal frequency list.
-            return ArrayMath.MathOperation(mDeltaByHwc[hwc], acDataFinal[hwc], '+');
+            // Adds back the correction for the requested attenuator, resampled onto the cal
+            // frequencies like the delta.
+            return ArrayMath.MathOperation(mDeltaByHwc[hwc], ArrayMath.ResampleArray(ResultFreqsByHwc[hwc], acDataFinal[hwc], CalFreqsByHwc[hwc]), '+');
         }
 
         /// <summary>

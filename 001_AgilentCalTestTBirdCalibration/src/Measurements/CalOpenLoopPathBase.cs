@@ -148,7 +148,7 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
                     }
                     if (results_rad != null)
                     {
-                        StoreResults_rad(hwc, atten, pathIndices, resultsName_rad, CalFreqsByHwc[hwc], results_rad, TotalPathCalFrequencies, ref results);
+                        calSuccess &= StoreResults_rad(hwc, atten, pathIndices, resultsName_rad, CalFreqsByHwc[hwc], results_rad, TotalPathCalFrequencies, ref results);
                     }
                     if (!mAmplCalDataByHwcAndAtten.ContainsKey(hwc)) mAmplCalDataByHwcAndAtten.Add(hwc, new Dictionary<int,List<double>>());
                     if (!mPhaseCalDataByHwcAndAtten.ContainsKey(hwc)) mPhaseCalDataByHwcAndAtten.Add(hwc, new Dictionary<int,List<double>>());
@@ -262,8 +262,8 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
                 // i of this hwc is written at that offset plus i.
                 Int32 pathIndexOfFirstCalFreq = System.Convert.ToInt32(pathIndices[hwc]);
                 // The loop runs over the raw result count but indexes the resampled list. The two
-                // lists must have the same length, or the out-of-range exception is swallowed
-                // below and the remaining points are not stored.
+                // lists must have the same length, or the out-of-range exception fails the
+                // calibration below and the remaining points are not stored.
                 for (Int32 i = 0; i < result.Count; i++)
                 {
                     if (i == 0) delta = 0;
@@ -291,7 +291,7 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
                     results[arrayName][pathIndexOfFirstCalFreq+i] = Math.Min(Math.Max(ampiResultsByFreq[i], AMPI_LOWER_LIMIT),AMPI_UPPER_LIMIT);
 
                     if (mPushResultsToResultsAdapter)
-                        this.UpdateOpenLoopResults(arrayName, pathIndexOfFirstCalFreq + i, hwc, atten, calFreqs[i], result[i], "mdBm", AMPI_UPPER_LIMIT, AMPI_LOWER_LIMIT);
+                        this.UpdateOpenLoopResults(arrayName, pathIndexOfFirstCalFreq + i, hwc, atten, calFreqs[i] / 1E6, result[i], "mdBm", AMPI_UPPER_LIMIT, AMPI_LOWER_LIMIT);
                 }
                 string graphName = string.Format("{0} (Hwc={1})", "Ampl", hwc);
                 IXYGraphProperties graph;
@@ -308,8 +308,8 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
                 curve.YData = result.ToArray();
                 GraphingService.PlotCurveOnGraph(graph, curve);
             }
-            //not a fatal error simply don't store results
-            catch { }
+            // The results that were not stored fail the calibration.
+            catch { calSuccess = false; }
             // This runs outside the try block, so the lookup is updated with the raw minimum even
             // when storing or graphing threw.
             UpdatePathAttenLookup(hwc, atten, Agilent.Apa.ArrayMath.MinValue(result));
@@ -345,7 +345,7 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
                     results[arrayName][pathIndexOfFirstCalFreq + pathIndex] = Math.Min(Math.Max(result[pathIndex], PHASE_LOWER_LIMIT), PHASE_LIMIT);
 
                     if (mPushResultsToResultsAdapter)
-                        this.UpdateOpenLoopResults(arrayName, pathIndexOfFirstCalFreq + pathIndex, hwc, atten, calFreqs[pathIndex], result[pathIndex], "mRad", PHASE_LIMIT, PHASE_LOWER_LIMIT);
+                        this.UpdateOpenLoopResults(arrayName, pathIndexOfFirstCalFreq + pathIndex, hwc, atten, calFreqs[pathIndex] / 1E6, result[pathIndex], "mRad", PHASE_LIMIT, PHASE_LOWER_LIMIT);
                 }
                 string graphName = string.Format("{0} (Hwc={1})", "Phase", hwc);
                 IXYGraphProperties graph;
@@ -362,8 +362,8 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
                 curve.YData = result.ToArray();
                 GraphingService.PlotCurveOnGraph(graph, curve);
             }
-            //not a fatal error simply don't store results
-            catch { }
+            // The results that were not stored fail the calibration.
+            catch { calSuccess = false; }
             return calSuccess;
         }
 

@@ -171,10 +171,11 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
                     if (mAbortCalFlag == true)
                     {
                         // Abort is checked at the top of each point, so an abort set at the last
-                        // point still ends the run; RF state is not restored on this path.
+                        // point still ends the run; the original RF state is restored here too.
                         this.Status = PrimaryOutcome.Aborted;
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Low, "Power Verify Aborted by user\n");
                         mDut.WriteDevice("DIAG:ERR:REP 'Err_Cal_Power_Verify_Aborted'");
+                        mDut.RFState = temp_rfstate;
                         return this.Status;
                     }
 

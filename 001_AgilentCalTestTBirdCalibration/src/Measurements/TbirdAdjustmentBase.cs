@@ -313,7 +313,7 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
 		protected double RegionRead(string regionName, int regionIndex)
 		{
 			RegionSelect(regionName);
-			return Convert.ToDouble(mDut.QueryDevice(String.Format(CultureInfo.InvariantCulture, "diag:region:val? {0}", regionIndex)));
+			return Convert.ToDouble(mDut.QueryDevice(String.Format(CultureInfo.InvariantCulture, "diag:region:val? {0}", regionIndex)), CultureInfo.InvariantCulture);
 		}
 
 		protected virtual void CreateGraph(String title, String xAxisLablel, String yAxisLabel, double minFreq_MHz, double maxFreq_MHz, out IXYGraphProperties graph)

@@ -70,8 +70,12 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
 
         public override PrimaryOutcome UserRun(params object[] vars)
         {
-            // The RF state is read before the abort checks, but is only restored on the path that
-            // completes the sweep; early returns leave RF as it was switched.
+            if (mAbortFlag)
+            {
+                return Status;
+            }
+            // The RF state is read after the setup abort check and restored on every path that
+            // switched RF on.
             bool rfOnInitial = mDut.RFState; //Store the initial state of the RF output and restore it at the end of the test.
 
             double sourceAmp_dBm = mDut.Amplitude_dBm;
@@ -81,10 +85,6 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
             {
                 sourceAmp_dBm = -20;
                 mDut.Amplitude_dBm = -20;
-            }
-            if (mAbortFlag)
-            {
-                return Status;
             }
 
             mDut.RFState = true;
@@ -97,6 +97,7 @@ namespace Agilent.CalTest.TBirdCalibration.Measurements
             
             if (Status == PrimaryOutcome.Abort)
             {
+                mDut.RFState = rfOnInitial;
                 return Status;
             }
 

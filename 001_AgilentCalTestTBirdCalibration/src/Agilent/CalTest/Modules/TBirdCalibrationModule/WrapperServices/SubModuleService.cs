@@ -57,8 +57,8 @@ namespace Agilent.CalTest.Modules.TBirdCalibrationModule.WrapperServices
 							if (ConfigurationService != null)
 							{
 								// Flag names are "<module> Channel"; "B" or "2" (any case) picks
-								// channel B, every other value picks channel A.
-								string channel = ConfigurationService.GetFlag(moduleName + " Channel").ToUpper();
+								// channel B, every other value or no flag picks channel A.
+								string channel = (ConfigurationService.GetFlag(moduleName + " Channel") ?? "").ToUpper();
 								switch (channel)
 								{
 									case "B":
